@@ -201,8 +201,8 @@ namespace ScriptBot
 			string line;
 			while ((line = stream.ReadLine(TimeSpan.FromSeconds(waitsec))) != null)
 			{
-				if (line.IndexOf("\u001B") > 0) line = line.Substring(0, line.IndexOf("\u001B"));
-				else if (line.IndexOf("\u001B") == 0) line = "";
+				if (line.IndexOf('\u001B') > 0) line = line.Substring(0, line.IndexOf('\u001B'));
+				else if (line.IndexOf('\u001B') == 0) line = "";
 				list.Add(line);
 			}
 
