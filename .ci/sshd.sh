@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts OpenSSH's sshd on 127.0.0.1:22 with the test user the SSH tests log in as.
 set -e
-if ! command -v sshd >/dev/null && [ ! -x /usr/sbin/sshd ]; then
+if [ ! -x /usr/sbin/sshd ]; then
 	apt-get update
 	DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server
 fi
