@@ -34,8 +34,9 @@ namespace ScriptBot
 				if (cmd.Trim() == "" || cmd.StartsWith("#")) return;
 			}
 
+			string written = cmd;
 			cmd = ParseVariable(cmd);
-			Console.WriteLine($"[{lineNo.ToString("0000")}]: {cmd}");
+			Console.WriteLine($"[{lineNo.ToString("0000")}]: {(cmd.Trim().StartsWith("@connect") ? written : cmd)}");
 
 			if (IsStarted == false)
 			{

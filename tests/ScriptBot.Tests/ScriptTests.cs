@@ -81,7 +81,8 @@ namespace ScriptBot.Tests
 		[Fact]
 		public void BeginSendsLinesToRemoteShellAndPrintsReply()
 		{
-			var (output, exitCode) = Run(Connect + "@begin\necho $((6*7))\n@end\n");
+			var (output, exitCode) = Run("@ask {{pass}} Password\n@connect localhost scriptbot {{pass}}\n@begin\necho $((6*7))\n@end\n", "scriptbot\n");
+			Assert.Contains("[0002]: @connect localhost scriptbot {{pass}}\n", output);
 			Assert.Contains("\n42\n", output.Replace("\r", ""));
 			Assert.Equal(0, exitCode);
 		}
