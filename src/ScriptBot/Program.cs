@@ -12,7 +12,6 @@ namespace ScriptBot
 			{
 				String dllName = new AssemblyName(bargs.Name).Name + ".dll";
 				var assem = Assembly.GetExecutingAssembly();
-				assem.GetManifestResourceNames();
 				var resourceName = assem.GetManifestResourceNames().FirstOrDefault(rn => rn.EndsWith(dllName));
 
 				if (resourceName == null) return null; // Not found, maybe another handler will find it
